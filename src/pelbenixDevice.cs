@@ -224,9 +224,9 @@ namespace pelbenix
             // Copies only size-1 bytes, so the last received byte is never looked at. size must be
             // at least 1, and size-1 must fit in both arrays.
             Array.Copy(usbData, usbDataRevceiveBuffer, size-1);
-            // Bit 7 of the command byte is masked off here. In info replies get_Info reads that
-            // bit as the "last chunk" flag.
-            switch( (byte)(usbDataRevceiveBuffer[0]&0x7f))
+            // The full byte is compared, because the wired device's codes have bit 7 set. In info
+            // replies get_Info reads that bit as the "last chunk" flag.
+            switch( (byte)(usbDataRevceiveBuffer[0]&0xff))
             {
                 case (byte)PELBENIXCMD.AG_USB_INFO_READ_ACK:
                     get_Info();
