@@ -341,7 +341,7 @@ namespace pelbenix
                         break;
                     case (byte)PELBENIXCMD_NEW.AG_DEVICE_COMMADS_ACK:
                         {
-                            // A device reply whose byte 3 is 0xCA carries a DFU request. Bytes
+                            // A device reply whose byte 3 is 0xC9 carries a DFU request. Bytes
                             // 5..9 are the target address, and byte 4 selects the direct wireless
                             // request (1) or the dongle DFU event (2).
                             if ((byte)PELBENIXCMD_NEW.AG_DEVICEDFU_COMMADS == (byte)usbDataRevceiveBuffer[3])
