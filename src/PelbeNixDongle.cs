@@ -303,7 +303,7 @@ namespace pelbenix
                         {
                             // Skips frames whose stated length exceeds the received data. A zero
                             // length passes an empty array on.
-                            if (usbDataRevceiveBuffer[1] > (size - 2))
+                            if (usbDataRevceiveBuffer[1] > (size - 3))
                                 break;
                             byte[] deviceData = new byte[usbDataRevceiveBuffer[1]];
                             Array.Copy(usbDataRevceiveBuffer, 2, deviceData, 0, usbDataRevceiveBuffer[1]);
@@ -359,7 +359,7 @@ namespace pelbenix
                                 }
                             }
 
-                            if (usbDataRevceiveBuffer[1] > (size - 2))
+                            if (usbDataRevceiveBuffer[1] > (size - 3))
                                 break;
 
                             byte[] deviceData = new byte[usbDataRevceiveBuffer[1]];
@@ -447,7 +447,7 @@ namespace pelbenix
         /// </summary>
         private void get_Info()
         {
-            bool succeed_flag = true;
+            bool succeed_flag = false;
 
             stop_ReadInfo();
             getInfoIndex = (byte)(usbDataRevceiveBuffer[1] + 1);

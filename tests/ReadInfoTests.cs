@@ -80,6 +80,16 @@ namespace norsarioGalvator.Tests
             Assert.Equal(0x3001u, dongle.Info.pid);
             Assert.Equal("1.0.1", dongle.Info.version);
             Assert.Equal(0x1000u, dongle.Info.device_pid);
+
+            // A first chunk without bit 7 is not the last one: the next chunk is asked for.
+            dongle.start_ReadInfo(true);
+            link.Sent.Clear();
+            link.Feed(InfoReply(0x03, 0x3002, 1000001, 0, BitConverter.GetBytes(0x1007u)));
+            Assert.Equal(new[] { 201 }, link.Codes);
+            Assert.Equal(new byte[] { 0x02, 1 }.Concat(dongle.ag_usb_rng), link.SentWith(0x02).Single());
+            link.Feed(0x83, 1);
+            Assert.Equal(new[] { 201, 201 }, link.Codes);
+            Assert.Equal(0x3002u, dongle.Info.pid);
         }
     }
 }
