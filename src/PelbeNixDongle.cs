@@ -528,20 +528,20 @@ namespace pelbenix
             clear_usbCMD_Request();
         }
 
-        private bool usbDongleDfu_Tx(byte[] dfuAckData)
+        private bool usbDongleDfu_Tx(byte[] txData)
         {
-            byte[] wnusBta = new byte[dfuAckData.Length + 1];
-            wnusBta[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS;
+            byte[] txBuffer = new byte[txData.Length + 1];
+            txBuffer[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS;
             if(dongle_is_new)
             {
-                wnusBta[0] += 0xBF;
+                txBuffer[0] += 0xBF;
             }
-            Array.Copy(dfuAckData, 0,
-                           wnusBta, 1, dfuAckData.Length);
+            Array.Copy(txData, 0,
+                           txBuffer, 1, txData.Length);
 
             // A failed send raises ERROR_EVENT for the dongle before false is returned to the DFU
             // engine.
-            if (!usb_send(wnusBta))
+            if (!usb_send(txBuffer))
             {
                 usb_Event((int)EVENTCODE.ERROR_EVENT, (int)wanisharetoall.DEVICE_TYPE.USB_DONGLE, "0");
                 return false;
@@ -569,14 +569,14 @@ namespace pelbenix
 
         private bool wirelessDeviceDfu_Tx(byte[] txData )
         {
-            byte[] wnusBta = new byte[txData.Length + 1];
-            wnusBta[0] = (byte)PELBENIXCMD.AG_DEVICEDFU_COMMADS;
+            byte[] txBuffer = new byte[txData.Length + 1];
+            txBuffer[0] = (byte)PELBENIXCMD.AG_DEVICEDFU_COMMADS;
             if (dongle_is_new)
             {
-                wnusBta[0] += 0xBF;
+                txBuffer[0] += 0xBF;
             }
-            Array.Copy(txData, 0, wnusBta, 1, txData.Length);
-            if (!usb_send(wnusBta))
+            Array.Copy(txData, 0, txBuffer, 1, txData.Length);
+            if (!usb_send(txBuffer))
             {
                 usb_Event((int)EVENTCODE.ERROR_EVENT, (int)wanisharetoall.DEVICE_TYPE.WIRELESS_DEVICE, "0");
 
@@ -592,15 +592,15 @@ namespace pelbenix
         {
             // Same [cmd, length, payload] framing as the wired device, with the cmd byte shifted
             // for the new protocol.
-            byte[] wnusBta = new byte[txData.Length + 2];
-            wnusBta[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
+            byte[] txBuffer = new byte[txData.Length + 2];
+            txBuffer[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
             if (dongle_is_new)
             {
-                wnusBta[0] += 0xBF;
+                txBuffer[0] += 0xBF;
             }
-            wnusBta[1] = (byte)txData.Length;
-            Array.Copy(txData, 0, wnusBta, 2, txData.Length);
-            return usb_send(wnusBta);
+            txBuffer[1] = (byte)txData.Length;
+            Array.Copy(txData, 0, txBuffer, 2, txData.Length);
+            return usb_send(txBuffer);
         }
         #endregion
 

@@ -127,12 +127,12 @@ namespace pelbenix
         /// </summary>
         private bool usbDevice_Tx( byte[] txData )
         {
-            byte[] wnusBta = new byte[txData.Length + 2];
+            byte[] txBuffer = new byte[txData.Length + 2];
             
-            wnusBta[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
-            wnusBta[1] = (byte)txData.Length;
-            Array.Copy(txData, 0, wnusBta, 2, txData.Length);
-            return usb_send(wnusBta);
+            txBuffer[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
+            txBuffer[1] = (byte)txData.Length;
+            Array.Copy(txData, 0, txBuffer, 2, txData.Length);
+            return usb_send(txBuffer);
         }
 
         /// <summary>
@@ -141,9 +141,9 @@ namespace pelbenix
         /// </summary>
         private bool usbDevice_Driver_Tx(byte[] txData)
         {
-            byte[] wnusBta = new byte[txData.Length];
-            Array.Copy(txData, 0, wnusBta, 0, txData.Length);
-            return usb_send(wnusBta);
+            byte[] txBuffer = new byte[txData.Length];
+            Array.Copy(txData, 0, txBuffer, 0, txData.Length);
+            return usb_send(txBuffer);
         }
         #endregion
 
@@ -379,13 +379,13 @@ namespace pelbenix
         /// <summary>
         /// DFU frames are [AG_USB_DFUCOMMADS, data...] and carry no length byte.
         /// </summary>
-        private bool usbDeviceDFU_Tx(byte[] dfuAckData)
+        private bool usbDeviceDFU_Tx(byte[] txData)
         {
-            byte[] wnusBta = new byte[dfuAckData.Length + 1];
-            wnusBta[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS;
-            Array.Copy(dfuAckData, 0,
-                           wnusBta, 1, dfuAckData.Length);
-            return (usb_send(wnusBta));
+            byte[] txBuffer = new byte[txData.Length + 1];
+            txBuffer[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS;
+            Array.Copy(txData, 0,
+                           txBuffer, 1, txData.Length);
+            return (usb_send(txBuffer));
         }
 
         #endregion
