@@ -86,7 +86,7 @@ namespace pelbenix
             Random rngcreate = new Random();
             for (int i = 0; i < 5; i++)
             {
-                ag_usb_rng[i] = (byte)((rngcreate.Next(0, 255)) & 0xff);
+                ag_usb_rng[i] = (byte)rngcreate.Next(0, 255);
             }
             byte[] usbdata = new byte[7] { (byte)PELBENIXCMD.AG_USB_INFO_READ,
                                         getInfoIndex,
@@ -141,12 +141,12 @@ namespace pelbenix
 
         public enum PELBENIXCMD
         {
-            AG_USB_CLEAR = (byte)1,
-            AG_USB_INFO_READ = (byte)2,
+            AG_USB_CLEAR = 1,
+            AG_USB_INFO_READ = 2,
             AG_USB_INFO_READ_ACK,
-            AG_USB_MODE = (byte)4,
+            AG_USB_MODE = 4,
             AG_USB_MODE_ACK,
-            AG_USB_DFUCOMMADS = (byte)6,
+            AG_USB_DFUCOMMADS = 6,
             AG_USB_DFUCOMMADS_ACK,
             AG_DEVICE_COMMADS,
             AG_DEVICE_COMMADS_ACK,
@@ -156,12 +156,12 @@ namespace pelbenix
 
         public enum PELBENIXCMD_NEW
         {
-            AG_USB_CLEAR = (byte)192,
-            AG_USB_INFO_READ = (byte)193,
+            AG_USB_CLEAR = 192,
+            AG_USB_INFO_READ = 193,
             AG_USB_INFO_READ_ACK,
-            AG_USB_MODE = (byte)195,
+            AG_USB_MODE = 195,
             AG_USB_MODE_ACK,
-            AG_USB_DFUCOMMADS = (byte)197,
+            AG_USB_DFUCOMMADS = 197,
             AG_USB_DFUCOMMADS_ACK,
             AG_DEVICE_COMMADS,
             AG_DEVICE_COMMADS_ACK,
@@ -243,8 +243,8 @@ namespace pelbenix
                 byte[] txBuffer = new byte[5] { 0xc9, type, 0x00, 0x00, 0x00 };
                 Random rngcreate = new Random();
                 
-                txBuffer[2] =(byte) ((rngcreate.Next(0, 255)) & 0xff);
-                txBuffer[3] =(byte) ((rngcreate.Next(0, 255)) & 0xff);
+                txBuffer[2] = (byte)rngcreate.Next(0, 255);
+                txBuffer[3] = (byte)rngcreate.Next(0, 255);
 
                 // txBuffer[4] starts at 0, so this first addition simply stores r1.
                 txBuffer[4] = (byte)((txBuffer[2] + txBuffer[4]));
@@ -316,7 +316,7 @@ namespace pelbenix
             {
                 // New protocol: the full byte is compared, because the new codes already have bit
                 // 7 set.
-                switch ((byte)(usbDataRevceiveBuffer[0] & 0xff))
+                switch (usbDataRevceiveBuffer[0])
                 {
 
                     case (byte)PELBENIXCMD_NEW.AG_USB_INFO_READ_ACK:
@@ -344,16 +344,16 @@ namespace pelbenix
                             // A device reply whose byte 3 is 0xC9 carries a DFU request. Bytes
                             // 5..9 are the target address, and byte 4 selects the direct wireless
                             // request (1) or the dongle DFU event (2).
-                            if ((byte)PELBENIXCMD_NEW.AG_DEVICEDFU_COMMADS == (byte)usbDataRevceiveBuffer[3])
+                            if ((byte)PELBENIXCMD_NEW.AG_DEVICEDFU_COMMADS == usbDataRevceiveBuffer[3])
                             {
                                 Array.Copy(usbDataRevceiveBuffer, 5, wireless_dfu_mac, 0, 5);
-                                if (1 == (int)(usbDataRevceiveBuffer[4]))
+                                if (1 == usbDataRevceiveBuffer[4])
                                 {
                                     // This sends immediately, before the reply's own payload is
                                     // forwarded below.
                                     start_to_requestDFU((byte)ag_usb_mode_t.AG_USB_MODE_DEVICE_DFU_START);
                                 }
-                                else if (2 == (int)(usbDataRevceiveBuffer[4]))
+                                else if (2 == usbDataRevceiveBuffer[4])
                                 {
                                     usb_Event((int)PelbeNixDongle.EVENTCODE.SET_USB_INTO_DFU_EVNET, (int)wanisharetoall.DEVICE_TYPE.USB_DONGLE, "0");
                                 }
@@ -406,7 +406,7 @@ namespace pelbenix
             bool usbtxret = usb_send(txBuffer);
             // A fixed 10 ms pause that blocks the calling thread, giving the dongle time to clear
             // before the next frame.
-            System.Threading.Thread.Sleep(10);
+            Thread.Sleep(10);
             return (usbtxret);
         }
 
@@ -470,12 +470,12 @@ namespace pelbenix
             {
                 readInfoFlag = false;
                 getInfoIndex = 0;
-                Info.pid = (uint)(((uint)usbDataRxFifo[0]) | ((uint)usbDataRxFifo[1] << 8)
+                Info.pid = (uint)usbDataRxFifo[0] | ((uint)usbDataRxFifo[1] << 8)
                                                                             | ((uint)usbDataRxFifo[2] << 16)
-                                                                            | ((uint)usbDataRxFifo[3] << 24)); 
+                                                                            | ((uint)usbDataRxFifo[3] << 24);
 
-                Info.usbVersion = (uint)(((uint)usbDataRxFifo[4]) | ((uint)usbDataRxFifo[5] << 8) |
-                    ((uint)usbDataRxFifo[6] << 16) | ((uint)usbDataRxFifo[7] << 24));
+                Info.usbVersion = (uint)usbDataRxFifo[4] | ((uint)usbDataRxFifo[5] << 8) |
+                    ((uint)usbDataRxFifo[6] << 16) | ((uint)usbDataRxFifo[7] << 24);
                 Info.version = wanisharetoall.get_versionString(Info.usbVersion);
                 Info.md5actvie = (usbDataRxFifo[8] & 0x01) != 0x00;
                 Info.dfumode = (usbDataRxFifo[8] & 0x02) != 0x00;
@@ -487,9 +487,9 @@ namespace pelbenix
                 // Byte 15 is skipped, and the paired device pid is read little-endian from bytes
                 // 16..19.
                 int index = 15 + 1;
-                Info.device_pid = (uint)(((uint)usbDataRxFifo[index+0]) | ((uint)usbDataRxFifo[index+1] << 8)
+                Info.device_pid = (uint)usbDataRxFifo[index+0] | ((uint)usbDataRxFifo[index+1] << 8)
                                                                             | ((uint)usbDataRxFifo[index+2] << 16)
-                                                                            | ((uint)usbDataRxFifo[index+3] << 24));
+                                                                            | ((uint)usbDataRxFifo[index+3] << 24);
                 // A pid of all ones means no paired device and is reported as 0. Otherwise the low
                 // nibble is cleared, so 0x12345678 becomes 0x12345670.
                 if (Info.device_pid == 0xFFFFFFFF)

@@ -64,9 +64,7 @@ namespace pelbenix
             Random rngcreate = new Random();
             for (int i = 0; i < 5; i++)
             {
-                // The mask only makes the narrowing explicit, since Next(0, 255) already stays
-                // below 256.
-                ag_usb_rng[i] = (byte)((rngcreate.Next(0, 255)) & 0xff);
+                ag_usb_rng[i] = (byte)rngcreate.Next(0, 255);
             }
             byte[] usbdata = new byte[7] { (byte)PELBENIXCMD.AG_USB_INFO_READ,
                                         getInfoIndex,
@@ -150,16 +148,16 @@ namespace pelbenix
         #region "ctoc"
         public enum PELBENIXCMD
         {
-            AG_USB_CLEAR = (byte)0xC0,
-            AG_USB_INFO_READ = (byte)0xC1,
+            AG_USB_CLEAR = 0xC0,
+            AG_USB_INFO_READ = 0xC1,
             AG_USB_INFO_READ_ACK,
-            AG_USB_MODE = (byte)0xC3,
+            AG_USB_MODE = 0xC3,
             AG_USB_MODE_ACK,
-            AG_USB_DFUCOMMADS = (byte)0xC5,
+            AG_USB_DFUCOMMADS = 0xC5,
             AG_USB_DFUCOMMADS_ACK,
             AG_DEVICE_COMMADS,
             AG_DEVICE_COMMADS_ACK,
-            AG_USB_DEBUG = (byte)0xF0,
+            AG_USB_DEBUG = 0xF0,
             AG_USB_DEBUG_ACK,
         }
 
@@ -226,7 +224,7 @@ namespace pelbenix
             Array.Copy(usbData, usbDataRevceiveBuffer, size-1);
             // The full byte is compared, because the wired device's codes have bit 7 set. In info
             // replies get_Info reads that bit as the "last chunk" flag.
-            switch( (byte)(usbDataRevceiveBuffer[0]&0xff))
+            switch (usbDataRevceiveBuffer[0])
             {
                 case (byte)PELBENIXCMD.AG_USB_INFO_READ_ACK:
                     get_Info();
@@ -295,12 +293,12 @@ namespace pelbenix
                 getInfoIndex = 0;
 
                 // Fields are little-endian. Bytes 00 01 00 00 give a pid of 0x100.
-                Info.pid = (uint)(((uint)usbDataRxFifo[0]) | ((uint)usbDataRxFifo[1] << 8)
+                Info.pid = (uint)usbDataRxFifo[0] | ((uint)usbDataRxFifo[1] << 8)
                                                                             | ((uint)usbDataRxFifo[2] << 16)
-                                                                            | ((uint)usbDataRxFifo[3] << 24)); ;
+                                                                            | ((uint)usbDataRxFifo[3] << 24);
 
-                uint version = (uint)(((uint)usbDataRxFifo[4]) | ((uint)usbDataRxFifo[5] << 8) |
-                    ((uint)usbDataRxFifo[6] << 16) | ((uint)usbDataRxFifo[7] << 24));
+                uint version = (uint)usbDataRxFifo[4] | ((uint)usbDataRxFifo[5] << 8) |
+                    ((uint)usbDataRxFifo[6] << 16) | ((uint)usbDataRxFifo[7] << 24);
 
                 // A version of 1004000 or below keeps 27-byte DFU packets, and anything higher
                 // uses 59. The change applies to the next start_usbDeviceUpdate.
