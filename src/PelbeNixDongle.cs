@@ -240,7 +240,7 @@ namespace pelbenix
         {
             if(wireless_dfu_type == 1)
             {
-                byte[] txBuffer = new byte[5] { 0xc9, type, 0x00, 0x00, 0x00 };
+                byte[] txBuffer = new byte[5] { (byte)PELBENIXCMD_NEW.AG_DEVICEDFU_COMMADS, type, 0x00, 0x00, 0x00 };
                 Random rngcreate = new Random();
                 
                 txBuffer[2] = (byte)rngcreate.Next(0, 255);
@@ -398,7 +398,7 @@ namespace pelbenix
         public bool clear_usbCMD_Request()
         {
             // Old AG_USB_CLEAR frame. The new dongle gets 0x01+0xBF = 0xC0.
-            byte[] txBuffer = { 0x01, 0x01, 0x02, 0x00 };
+            byte[] txBuffer = { (byte)PELBENIXCMD.AG_USB_CLEAR, 0x01, 0x02, 0x00 };
             if(dongle_is_new)
             {
                 txBuffer[0] += 0xBF;
@@ -606,13 +606,13 @@ namespace pelbenix
 
         #region "usb_event"
         /// <summary>
-        /// Forwards every event, then re-sends the clear command for event code 1005. Throws if no
+        /// Forwards every event, then re-sends the clear command for DFU_SUCCEED_EVENT. Throws if no
         /// handler is subscribed.
         /// </summary>
         private void usb_Event(int event_code, int type, string objString)
         {            
             delegate_cmd_event(event_code, type, objString);
-            if (event_code == 1005)
+            if (event_code == (int)wanidfuSpcase.norsarioDFU.EVENTCODE.DFU_SUCCEED_EVENT)
             {
                 clear_usbCMD_Request();
             }

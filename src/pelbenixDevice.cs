@@ -270,8 +270,7 @@ namespace pelbenix
         /// </summary>
         public bool clear_usbCMD_Request()
         {
-            // Starts with 0xC0, AG_USB_CLEAR, written as a literal.
-            byte[] txBuffer = { 0xc0, 0x01, 0x02, 0x00 };
+            byte[] txBuffer = { (byte)PELBENIXCMD.AG_USB_CLEAR, 0x01, 0x02, 0x00 };
             return (usb_send(txBuffer));
         }
 
