@@ -329,9 +329,8 @@ namespace pelbenix
                 // Info.hostIndex see the old value.
                 usb_Event((int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT, (int)wanisharetoall.DEVICE_TYPE.USB_DEVICE, "0");
 
-                int index2 = index + 20;
                 // Offset 15+20+17 = 52.
-                Info.hostIndex = usbDataRxFifo[index2 + 17];
+                Info.hostIndex = usbDataRxFifo[index + 20 + 17];
 
             }
 
