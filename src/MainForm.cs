@@ -18,7 +18,7 @@ namespace norsarioGalvator
     }
 
     /// <summary>
-    /// Opens the wired device or else the dongle, and offers their jobs: read info, update the
+    /// Opens the wired device or else the dongle, and has buttons to read the info, update the
     /// firmware of the device, the dongle or the wireless device behind it, and stop.
     /// </summary>
     class MainForm : Form
@@ -120,7 +120,7 @@ namespace norsarioGalvator
         }
         #endregion
 
-        #region "jobs"
+        #region "buttons"
         private void start_ReadInfo()
         {
             if (usbDevice != null)
